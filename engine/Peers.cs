@@ -19,6 +19,9 @@ public sealed partial class Engine
     private string listenError = "";
     private long nextAsk;
 
+    // The peer answered, and its answer was no.
+    public sealed class RefusedException(string message) : IOException(message);
+
     public sealed class Link(TcpClient client)
     {
         private readonly SemaphoreSlim writing = new(1, 1);
@@ -102,7 +105,7 @@ public sealed partial class Engine
                 {
                     if (link.Asks.TryRemove(L(message, "rid"), out var answer))
                     {
-                        if (S(message, "error") is { Length: > 0 } error) answer.TrySetException(new IOException(error));
+                        if (S(message, "error") is { Length: > 0 } error) answer.TrySetException(new RefusedException(error));
                         else answer.TrySetResult(message.TryGetProperty("data", out var data) ? data : default);
                     }
                     continue;

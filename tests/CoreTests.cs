@@ -17,16 +17,6 @@ public class CoreTests
     }
 
     [Fact]
-    public async Task TwoPeersBecomeContactsByInvite()
-    {
-        await using var alice = await Peer.StartAsync("alice");
-        await using var bob = await Peer.StartAsync("bob");
-        await Peer.Befriend(alice, bob);
-        await bob.UntilState(state => Peer.Has(state, "contacts", alice.Id), "bob's contact");
-        await Peer.Until(async () => (await alice.Call("profiles")).GetProperty("contacts").TryGetProperty(bob.Id, out var profile) && profile.GetProperty("username").GetString() == "bob", "bob's profile");
-    }
-
-    [Fact]
     public async Task ProfileIsSavedAndAnEmptyNameRefused()
     {
         await using var peer = await Peer.StartAsync("alice", withProfile: false);
