@@ -41,6 +41,4 @@ public partial class MainWindow : Window
     private sealed record FileAttachment(string Id, string Name, long Bytes);
     private sealed record ChatPicture(string Name, string Type, string Hash, int Width, int Height);
     private sealed record PictureDraft(string Name, string Data, BitmapSource Preview);
-    private sealed partial record UserProfile(string DisplayName, string Headline, int Status, string About,
-        string Location, string Website, string Avatar, Brush Color);
 }

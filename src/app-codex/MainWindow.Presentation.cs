@@ -58,7 +58,7 @@ public partial class MainWindow
             return new ChatMessage { Id = S(item, "id"), From = S(item, "from"), To = S(item, "to"), Text = S(item, "text"), CreatedAt = S(item, "createdAt"), Order = item.GetProperty("order").GetInt64(), Status = S(item, "status"), Error = S(item, "error"), Read = B(item, "read"), GroupId = S(item, "group"), RecipientCount = item.TryGetProperty("receipts", out var receipts) ? receipts.EnumerateObject().Count() : 0, DeliveredCount = item.TryGetProperty("receipts", out var deliveries) ? deliveries.EnumerateObject().Count(receipt => S(receipt.Value, "status") == "delivered") : 0, File = hasFile ? new FileAttachment(S(file, "id"), S(file, "name"), L(file, "bytes")) : null, Picture = preview.ValueKind == JsonValueKind.Object ? new ChatPicture(S(preview, "name"), S(preview, "type"), S(preview, "hash"), N(preview, "width"), N(preview, "height")) : null };
         }
     }
-    private sealed class PostDraft { public string Text = ""; public string? Video; public string? AlbumId; public string? AlbumTitle; public List<string> Photos = []; public bool Public;
+    private sealed class PostDraft { public string Text = ""; public string? Video; public string? AlbumId; public string? AlbumTitle; public List<string> Photos = []; public bool Public; public string Kind = ""; public List<string> Pictures = []; public StackPanel? Files; public TextBlock? Progress;
     }
     private sealed class ProfileDraft { public string Username = "", Bio = "", Location = "", Website = "", Interests = ""; public string? Avatar;
     }

@@ -280,9 +280,9 @@ public partial class MainWindow : Window
         if (!ForumCurrent(generation)) return;
         string? sectionId = existing == null ? null : S(existing.Value, "id");
         string prefix = id + ":section:" + (sectionId ?? "new") + ":";
-        TextBox category = ForumField(prefix + "category", "Category", ForumDraft("category", "Community"), 80, false);
-        TextBox name = ForumField(prefix + "name", "Section name", ForumDraft("name", ""), 80, false);
-        TextBox description = ForumField(prefix + "description", "Section description", ForumDraft("description", ""), 500, true);
+        TextBox category = ForumField(prefix + "category", "Category", ForumSectionValue(existing, "category", "Community"), 80, false);
+        TextBox name = ForumField(prefix + "name", "Section name", ForumSectionValue(existing, "name", ""), 80, false);
+        TextBox description = ForumField(prefix + "description", "Section description", ForumSectionValue(existing, "description", ""), 500, true);
         CheckBox locked = new()
         {
             Content = "Lock this section",
@@ -304,11 +304,12 @@ public partial class MainWindow : Window
         name.Focus();
     }
 
-    private void ForumConfirm(string title, string description, string label, Func<Task> action)
+    private Task ForumConfirm(string title, string description, string label, Func<Task> action)
     {
         OpenDialog(title, description);
         DialogButton(label, async () => { await action(); CloseDialog(); }, true);
         DialogButton("Cancel", () => { CloseDialog(); return Task.CompletedTask; });
+        return Task.CompletedTask;
     }
 
     private async Task ShowForumAdministration(string id)

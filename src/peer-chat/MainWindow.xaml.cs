@@ -184,7 +184,6 @@ public partial class MainWindow : Window
             playingPostVideos.Remove(player);
             RefreshPostVideoStates();
         };
-        player.Unloaded += (_, _) => postVideoUpdates.Remove(update);
         var buttons = new System.Windows.Controls.WrapPanel();
         stack.Children.Add(buttons);
         var play = PageButton("Play video", () => PlayPostVideoAsync(post, fileId, player),false,buttons);
@@ -245,6 +244,7 @@ public partial class MainWindow : Window
                         : (downloading ? FileSize(progress * L(file,"total") / 100) + " of " + FileSize(L(file,"total")) : "Download before playing");
         }
         postVideoUpdates.Add(update);
+        player.Unloaded += (_, _) => postVideoUpdates.Remove(update);
         update();
         return stack;
     }
