@@ -35,7 +35,7 @@ public partial class MainWindow : Window
     private async void AddContact_Click(object sender, RoutedEventArgs e) => await RefreshAsync();
 
     private bool VisibleFeedPost(JsonElement post) =>
-        feedAudience != "public" || S(post, "audience") == "public";
+        feedAudience != "public" || S(post, "visibility") == "public";
 
     private sealed record FileDraft(string Path, string Name, long Bytes, PictureDraft? Thumbnail);
     private sealed record FileAttachment(string Id, string Name, long Bytes);
