@@ -36,7 +36,7 @@ public partial class MainWindow
         if (S(post, "kind") == "album")
         {
             string albumId = S(post, "id"), title = S(post, "title");
-            actions.Children.Add(PageButton($"{L(post, "photoCount")} photos · {title}", () => ShowFeedAsync(author, "photos", albumId, title)));
+            PageButton($"{L(post, "photoCount")} photos · {title}", () => OpenAlbum(author, albumId, title), false, actions);
         }
     }
 
