@@ -190,11 +190,7 @@ public partial class MainWindow : Window
         var button = new Button { Content = content, Padding = new Thickness(0), Margin = new Thickness(0, 0, 0, 8),
             HorizontalAlignment = HorizontalAlignment.Left };
         AutomationProperties.SetName(button, "Open chat picture " + picture.Name);
-        button.Click += async (_, _) =>
-        {
-            try { OpenDialog(picture.Name, "Chat picture"); DialogContent.Children.Add(new Image { Source = DecodePicture(S(await FetchPicture(message), "data"), 1600) }); DialogButton("Close", () => { CloseDialog(); return Task.CompletedTask; }); }
-            catch (Exception error) { Notify(error.Message, true); }
-        };
+        button.Click += OpenChatPictureHandler(message, picture);
         LoadPictureThumbnail(message, image, pictureRenderVersion);
         return button;
     }
