@@ -32,7 +32,22 @@ public partial class MainWindow : Window
         });
     }
 
-    private async void AddContact_Click(object sender, RoutedEventArgs e) => await RefreshAsync();
+    private void AddContact_Click(object sender, RoutedEventArgs e)
+    {
+        if (!RequireReady()) return;
+        OpenDialog("Add contact", "Send your invite to a friend and paste theirs here. They receive a contact request; you can chat after they accept.");
+        Field("Your invite", S(state, "invite"), true, true);
+        DialogButton("Copy invite", () => { Clipboard.SetText(S(state, "invite")); Notify("Invite copied."); return Task.CompletedTask; }, false);
+        var invite = Field("Friend’s invite", "", true);
+        DialogButton("Add contact", async () =>
+        {
+            await bridge.CallAsync("requestContact", new { invite = invite.Text.Trim() });
+            CloseDialog();
+            await RefreshAsync();
+            Notify("Contact request sent. You can chat directly after they accept.");
+        }, true);
+        invite.Focus();
+    }
 
     private bool VisibleFeedPost(JsonElement post) =>
         feedAudience != "public" || S(post, "visibility") == "public";
