@@ -32,15 +32,28 @@ public partial class MainWindow : Window
         });
     }
 
-    private async void AddContact_Click(object sender, RoutedEventArgs e) => await RefreshAsync();
+    private void AddContact_Click(object sender, RoutedEventArgs e)
+    {
+        if (!RequireReady()) return;
+        OpenDialog("Add contact", "Send your invite to a friend and paste theirs here. They receive a contact request; you can chat after they accept.");
+        Field("Your invite", S(state, "invite"), true, true);
+        DialogButton("Copy invite", () => { Clipboard.SetText(S(state, "invite")); Notify("Invite copied."); return Task.CompletedTask; }, false);
+        var invite = Field("Friend’s invite", "", true);
+        DialogButton("Add contact", async () =>
+        {
+            await bridge.CallAsync("requestContact", new { invite = invite.Text.Trim() });
+            CloseDialog();
+            await RefreshAsync();
+            Notify("Contact request sent. You can chat directly after they accept.");
+        }, true);
+        invite.Focus();
+    }
 
     private bool VisibleFeedPost(JsonElement post) =>
-        feedAudience != "public" || S(post, "audience") == "public";
+        feedAudience != "public" || S(post, "visibility") == "public";
 
     private sealed record FileDraft(string Path, string Name, long Bytes, PictureDraft? Thumbnail);
     private sealed record FileAttachment(string Id, string Name, long Bytes);
     private sealed record ChatPicture(string Name, string Type, string Hash, int Width, int Height);
     private sealed record PictureDraft(string Name, string Data, BitmapSource Preview);
-    private sealed partial record UserProfile(string DisplayName, string Headline, int Status, string About,
-        string Location, string Website, string Avatar, Brush Color);
 }
