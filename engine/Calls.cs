@@ -7,8 +7,6 @@ namespace PeerChat;
 public sealed partial class Engine
 {
     private readonly Dictionary<string, Call> calls = [];
-    // Set by the groups area: a joined group's id → its name and the ids of its joined members; null when not joined.
-    private Func<string, (string Name, List<string> Members)?>? callGroup;
 
     private sealed class Call
     {
@@ -60,8 +58,7 @@ public sealed partial class Engine
                 string title;
                 if (target.StartsWith("group:", StringComparison.Ordinal))
                 {
-                    if (callGroup is null) throw new IOException("Group calls are not available in this version.");
-                    var group = callGroup(target[6..]) ?? throw new IOException("Join this group before calling it.");
+                    var group = CallGroup(target[6..]) ?? throw new IOException("Join this group before calling it.");
                     (title, people) = (group.Name, group.Members.Where(id => id != store.Id).Distinct().ToList());
                     if (people.Count == 0) throw new IOException("No other member has joined this group yet.");
                 }
@@ -101,7 +98,7 @@ public sealed partial class Engine
             var members = Strings(message, "people");
             if (S(message, "group") is { Length: > 0 } groupId)
             {
-                var group = callGroup?.Invoke(groupId);
+                var group = CallGroup(groupId);
                 if (group is null || !group.Value.Members.Contains(link.Id)) throw new IOException(DisplayName + " has not joined this group.");
                 (target, title, members) = ("group:" + groupId, group.Value.Name, members.Where(group.Value.Members.Contains).ToList());
             }

@@ -107,6 +107,10 @@ public sealed partial class Engine
         store.Groups.TryGetValue(groupId, out var group) && StateOf(group, store.Id) == "joined"
             ? group.Members.Where(item => item.Key != store.Id && item.Value.State == "joined").Select(item => item.Key).ToList() : null;
 
+    // A joined group's name and its other joined members, for a group call.
+    private (string Name, List<string> Members)? CallGroup(string groupId) =>
+        JoinedMembers(groupId) is { } members ? (store.Groups[groupId].Name, members) : null;
+
     private static string StateOf(ChatGroup group, string id) => group.Members.GetValueOrDefault(id)?.State ?? "";
 
     private static void SetState(ChatGroup group, string id, string state)

@@ -108,4 +108,31 @@ public class CallsTests
         Assert.Equal((id, "AQID"), (S(packet, "id"), S(packet, "audio")));
         Assert.Single(bob.Events, item => item.Name == "call-media");
     }
+
+    [Fact]
+    public async Task GroupCallRingsEveryJoinedMember()
+    {
+        await using var alice = await Peer.StartAsync("alice");
+        await using var bob = await Peer.StartAsync("bob");
+        await using var carol = await Peer.StartAsync("carol");
+        await Peer.Befriend(alice, bob);
+        await Peer.Befriend(alice, carol);
+        var group = S(await alice.Call("createGroup", new { name = "Trip", people = new[] { bob.Id, carol.Id } }), "id");
+        foreach (var peer in new[] { bob, carol })
+        {
+            await peer.UntilState(state => Peer.Has(state, "conversations", group), "the invitation");
+            await peer.Call("joinGroup", new { id = group });
+        }
+        foreach (var peer in new[] { alice, bob, carol })
+            await peer.UntilState(state => Peer.Items(state, "conversations").Any(item => S(item, "id") == group && item.GetProperty("memberCount").GetInt32() == 3), "three members");
+        var id = S(await alice.Call("startCall", new { target = "group:" + group, mode = "voice" }), "id");
+        await CallEvent(bob, id, "ringing");
+        await CallEvent(carol, id, "ringing");
+        await bob.Call("answerCall", new { id });
+        var call = (await Event(alice, "call", data => S(data.GetProperty("call"), "id") == id && data.GetProperty("call").GetProperty("participants").EnumerateArray().Any(person => S(person, "id") == bob.Id && S(person, "state") == "connected"))).GetProperty("call");
+        Assert.Equal("group:" + group, S(call, "target"));
+        Assert.True((await alice.Call("callMedia", new { id, packet = new { audio = "AQID" } })).GetBoolean());
+        await Event(bob, "call-media", _ => true);
+        Assert.DoesNotContain(carol.Events, item => item.Name == "call-media");
+    }
 }
