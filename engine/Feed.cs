@@ -106,7 +106,7 @@ public sealed partial class Engine
                 if (!store.Contacts.ContainsKey(author)) throw new IOException("Only a contact's videos can be downloaded.");
                 if (!store.PostFiles.TryGetValue(fileId, out transfer) || transfer.State == "complete" && !File.Exists(transfer.Path))
                 {
-                    var directory = stateParts.TryGetValue("fileDirectory", out var part) && part() is string { Length: > 0 } chosen ? chosen : Path.Combine(folder, "videos");
+                    var directory = store.FileDirectory is { Length: > 0 } chosen ? chosen : Path.Combine(folder, "videos");
                     Directory.CreateDirectory(directory);
                     transfer = store.PostFiles[fileId] = new Transfer
                     {
