@@ -182,13 +182,10 @@ public partial class MainWindow
 
     private void RefreshFileState()
     {
-        var files = state.TryGetProperty("files", out var list) && list.ValueKind == JsonValueKind.Array ? list : default;
-        var version = state.TryGetProperty("fileVersion", out _) ? N(state, "fileVersion") : files.ValueKind == JsonValueKind.Array ? files.GetRawText().GetHashCode() : 0;
-        if (fileVersion == version) return;
-        fileVersion = version;
+        if (fileVersion == N(state, "fileVersion")) return;
+        fileVersion = N(state, "fileVersion");
         fileTransfers.Clear();
-        if (files.ValueKind == JsonValueKind.Array)
-            foreach (var transfer in files.EnumerateArray()) fileTransfers[S(transfer, "from") + "/" + S(transfer, "id")] = transfer;
+        foreach (var transfer in state.GetProperty("files").EnumerateArray()) fileTransfers[S(transfer, "from") + "/" + S(transfer, "id")] = transfer;
         historyDirty = true;
         UpdatePreparations();
     }
