@@ -203,15 +203,21 @@ public sealed partial class Engine
     // A chat picture: its data is kept once by hash, the message carries its name, type, hash and size.
     private Picture SavePicture(string pictureName, string type, string data)
     {
+        var (bytes, width, height) = CheckPicture(data);
+        var hash = Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
+        store.Pictures[hash] = data;
+        return new Picture { Name = pictureName.Length > 0 ? pictureName : "Picture.jpg", Type = type.Length > 0 ? type : "image/jpeg", Hash = hash, Width = width, Height = height };
+    }
+
+    // A base64 JPEG or PNG of at most 1 MB, with its size in pixels.
+    private static (byte[] Bytes, int Width, int Height) CheckPicture(string data)
+    {
         byte[] bytes;
         try { bytes = Convert.FromBase64String(data); }
         catch (FormatException) { throw new IOException("The picture could not be read."); }
         if (bytes.Length == 0 || bytes.Length > 1048576) throw new IOException("Choose a picture up to 1 MB.");
         var (width, height) = PictureSize(bytes);
-        if (width == 0) throw new IOException("Only JPEG and PNG pictures can be sent.");
-        var hash = Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
-        store.Pictures[hash] = data;
-        return new Picture { Name = pictureName.Length > 0 ? pictureName : "Picture.jpg", Type = type.Length > 0 ? type : "image/jpeg", Hash = hash, Width = width, Height = height };
+        return width > 0 ? (bytes, width, height) : throw new IOException("Only JPEG and PNG pictures can be shared.");
     }
 
     private static (int Width, int Height) PictureSize(byte[] bytes)

@@ -35,11 +35,7 @@ public sealed partial class Engine
             Transfer? offer = null;
             if (post.Kind == "photo")
             {
-                byte[] bytes;
-                try { bytes = Convert.FromBase64String(photo); }
-                catch (FormatException) { throw new IOException("The photo could not be read."); }
-                if (bytes.Length > 1048576) throw new IOException("Choose a photo up to 1 MB.");
-                if (PictureSize(bytes).Width == 0) throw new IOException("Only JPEG and PNG photos can be posted.");
+                CheckPicture(photo);
                 post.Photo = photo;
             }
             else if (post.Kind == "video")
