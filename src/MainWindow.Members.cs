@@ -271,8 +271,8 @@ public partial class MainWindow
         foreach (var member in details.GetProperty("members").EnumerateArray())
         {
             var person = S(member, "id");
-            var button = new Button { Content = PersonName(person) + (person == OwnId ? " · you" : B(member, "contact") ? " · contact" : ""), HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 5, 0, 0) };
-            AutomationProperties.SetName(button, "Open " + PersonName(person));
+            var button = new Button { Content = PersonName(person, S(member, "name")) + (person == OwnId ? " · you" : B(member, "contact") ? " · contact" : ""), HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 5, 0, 0) };
+            AutomationProperties.SetName(button, "Open " + PersonName(person, S(member, "name")));
             button.Click += async (_, _) => { try { await ShowPersonAsync(person, id); } catch (Exception error) { Notify(error.Message, true); } };
             DialogContent.Children.Add(button);
         }

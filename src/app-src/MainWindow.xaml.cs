@@ -61,7 +61,7 @@ public partial class MainWindow : Window
         else
         {
             var edge = Math.Max(120, Math.Min(360, ChatPanel.ActualWidth - 180));
-            var scale = Math.Min(1.0, Math.Min(edge / picture.Width, 250 / picture.Height));
+            var scale = Math.Min(1.0, Math.Min(edge / picture.Width, 250.0 / picture.Height));
             var image = new Image
             {
                 Width = picture.Width * scale, Height = picture.Height * scale, Stretch = Stretch.Uniform,
@@ -180,7 +180,7 @@ public partial class MainWindow : Window
     {
         var picture = message.Picture!;
         var edge = Math.Max(120, Math.Min(360, ChatPanel.ActualWidth - 180));
-        var scale = Math.Min(1.0, Math.Min(edge / picture.Width, 270 / picture.Height));
+        var scale = Math.Min(1.0, Math.Min(edge / picture.Width, 270.0 / picture.Height));
         var image = new Image { Width = picture.Width * scale, Height = picture.Height * scale,
             Stretch = Stretch.Uniform, HorizontalAlignment = HorizontalAlignment.Left };
         var content = new StackPanel();

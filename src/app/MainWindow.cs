@@ -390,11 +390,12 @@ public partial class MainWindow : Window
         return id != null && groupPictures.TryGetValue(id, out List<PictureDraft>? pictures) && pictures.Count > 0;
     }
 
-    private string PersonName(string id)
+    private string PersonName(string id, string sent = "")
     {
         return id == OwnId ? ownProfile.Username
             : contactProfiles.GetValueOrDefault(id)?.Username
               ?? conversations.Find(item => item.Id == id)?.Name
+              ?? (sent.Length > 0 ? sent : null)
               ?? "Member " + id[^Math.Min(8, id.Length)..];
     }
 

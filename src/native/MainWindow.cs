@@ -118,8 +118,8 @@ public partial class MainWindow : Window
             foreach (var person in visibleContacts)
             {
                 var personId = S(person, "id");
-                var button = new System.Windows.Controls.Button { Content = PersonName(personId), Background = Brush("#202C3D"), Foreground = Ink, BorderBrush = Brush("#344055"), Margin = new(0, 0, 0, 5), HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch, HorizontalContentAlignment = System.Windows.HorizontalAlignment.Left, Padding = new(9) };
-                AutomationProperties.SetName(button, "Open " + PersonName(personId));
+                var button = new System.Windows.Controls.Button { Content = PersonName(personId, S(person, "name")), Background = Brush("#202C3D"), Foreground = Ink, BorderBrush = Brush("#344055"), Margin = new(0, 0, 0, 5), HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch, HorizontalContentAlignment = System.Windows.HorizontalAlignment.Left, Padding = new(9) };
+                AutomationProperties.SetName(button, "Open " + PersonName(personId, S(person, "name")));
                 button.Click += async (_, _) => { if (await ShowOutsidePersonAsync(selectedFriend.Id, personId)) { results.Children.Clear(); results.Children.Add(Text("Contact request sent. You can chat directly after they accept.", 12, Muted)); } };
                 results.Children.Add(button);
             }

@@ -176,6 +176,7 @@ public partial class MainWindow : Window
         player.MediaFailed += (_, args) =>
         {
             playbackError = args.ErrorException ?? new IOException("This video format cannot be played in its aspect ratio or codec.");
+            playingPostVideos.Remove(player);
             RefreshPostVideoStates();
         };
         player.MediaEnded += (_, _) =>
@@ -190,7 +191,7 @@ public partial class MainWindow : Window
         var pausePlay = PageButton("Pause", () =>
         {
             if (player.NaturalDuration.HasTimeSpan) player.Position = player.Position;
-            player.Stop();
+            player.Pause();
             playingPostVideos.Remove(player);
             RefreshPostVideoStates();
             return Task.CompletedTask;
@@ -222,6 +223,12 @@ public partial class MainWindow : Window
             pausePlay.Visibility = playingPostVideos.Contains(player) ? Visibility.Visible : Visibility.Collapsed;
             pausePlay.IsEnabled = playingPostVideos.Contains(player);
             stop.IsEnabled = player.NaturalDuration.HasTimeSpan && (player.Position > TimeSpan.Zero || playingPostVideos.Contains(player));
+            if (player.NaturalDuration.HasTimeSpan)
+            {
+                seek.Visibility = Visibility.Visible;
+                seek.Maximum = player.NaturalDuration.TimeSpan.TotalSeconds;
+                if (!seeking) { settingSlider = true; seek.Value = player.Position.TotalSeconds; settingSlider = false; }
+            }
             if (pausedState)
             {
                 status.Text = "Download paused - " + FileSize(L(downloadState, "complete")) + " of " + FileSize(L(downloadState, "total"));
@@ -238,7 +245,7 @@ public partial class MainWindow : Window
             status.Text = playbackError is not null
                 ? "This video format cannot be played in its aspect ratio or codec."
                 : player.NaturalDuration.HasTimeSpan
-                    ? FileSize((long)player.Position.TotalSeconds) + " / " + FileSize((long)player.NaturalDuration.TimeSpan.TotalSeconds) + (pausedState ? " - paused" : "")
+                    ? $"{(int)player.Position.TotalMinutes}:{player.Position.Seconds:00} / {(int)player.NaturalDuration.TimeSpan.TotalMinutes}:{player.NaturalDuration.TimeSpan.Seconds:00}" + (pausedState ? " - paused" : "")
                     : L(file,"complete") == L(file,"total")
                         ? (pausedState ? "Playback ready - Resume download also updates the copy saved here." : "Ready to play")
                         : (downloading ? FileSize(progress * L(file,"total") / 100) + " of " + FileSize(L(file,"total")) : "Download before playing");

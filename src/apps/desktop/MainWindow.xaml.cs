@@ -44,10 +44,9 @@ public partial class MainWindow : Window
         ChatStatus.Foreground = conversation.Connected ? Accent : Muted;
         if (conversation.Failed > 0) ChatStatus.Text += $" · {conversation.Failed} failed";
         else if (conversation.Queued > 0) ChatStatus.Text += $" · {conversation.Queued} queued";
-        ReviewGroupButton.Visibility = conversation.IsGroup && !conversation.CanMessage
-            ? Visibility.Visible : Visibility.Collapsed;
+        ReviewGroupButton.Visibility = conversation.IsGroup ? Visibility.Visible : Visibility.Collapsed;
         ReviewGroupButton.Content = conversation.GroupState == "pending"
-            ? "Review group invitation" : "View group membership";
+            ? "Review group invitation" : conversation.CanMessage ? "Group members and settings" : "View group membership";
         AttachPictureButton.Content = conversation.IsGroup ? "＋ Picture" : "＋ Attach";
         AutomationProperties.SetName(AttachPictureButton,
             conversation.IsGroup ? "Attach group pictures" : "Attach files");
