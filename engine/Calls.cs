@@ -44,8 +44,24 @@ public sealed partial class Engine
         lock (gate) if (call.State == "ringing") EndCall(call, reason);
     });
 
+    // Callers hold the lock. Someone left the call: they hung up, or their link closed.
+    private void Left(Call call, string id)
+    {
+        var who = ContactName(id);
+        var reason = call.State != "ringing" ? who + " ended the call." : call.Direction == "incoming" ? who + " cancelled the call." : who + " declined the call.";
+        call.People[id] = "left";
+        if (!call.Group) EndCall(call, reason);
+        else if (call.State == "ringing" && call.Direction == "incoming" ? !call.People.ContainsValue("connected") : !call.People.Values.Any(state => state is "connected" or "ringing"))
+            EndCall(call, "Everyone else left the call.");
+        else Changed(call);
+    }
+
     partial void RegisterCalls()
     {
+        closedHooks.Add(peer =>
+        {
+            foreach (var call in calls.Values.Where(call => call.State != "ended" && call.People.GetValueOrDefault(peer) is "ringing" or "connected").ToList()) Left(call, peer);
+        });
         OnAsync("startCall", async parameters =>
         {
             var target = S(parameters, "target");
@@ -188,14 +204,7 @@ public sealed partial class Engine
         });
         OnPeer("callEnd", (link, message) =>
         {
-            if (!calls.TryGetValue(S(message, "id"), out var call) || call.State == "ended" || !call.People.ContainsKey(link.Id)) return null;
-            var who = ContactName(link.Id);
-            var reason = call.State != "ringing" ? who + " ended the call." : call.Direction == "incoming" ? who + " cancelled the call." : who + " declined the call.";
-            call.People[link.Id] = "left";
-            if (!call.Group) EndCall(call, reason);
-            else if (call.State == "ringing" && call.Direction == "incoming" ? !call.People.ContainsValue("connected") : !call.People.Values.Any(state => state is "connected" or "ringing"))
-                EndCall(call, "Everyone else left the call.");
-            else Changed(call);
+            if (calls.TryGetValue(S(message, "id"), out var call) && call.State != "ended" && call.People.ContainsKey(link.Id)) Left(call, link.Id);
             return null;
         });
     }

@@ -154,13 +154,15 @@ public sealed partial class Engine
         catch (RefusedException refused) { (status, error) = ("failed", refused.Message); }
         catch (IOException) { status = "queued"; }
         if (message.Group is not null) return status;
+        bool failedNow;
         lock (gate)
         {
+            failedNow = status == "failed" && message.Status != "failed";
             message.Status = status;
             message.Error = error;
             Save();
         }
-        if (status == "delivered") Emit("delivery", new { message });
+        if (status == "delivered" || failedNow) Emit("delivery", new { message });
         return status;
     }
 

@@ -95,6 +95,7 @@ public sealed partial class Engine
                 if (!group.Members.TryGetValue(id, out var mine) || member.Stamp > mine.Stamp) group.Members[id] = member;
                 if (id != store.Id && !links.ContainsKey(id)) Learn(id, member.Addresses);
             }
+            Settle(group);
             Save();
             Emit("groups", new { id = group.Id });
             if (SharesProfile(link.Id)) _ = link.SendAsync(new { type = "profile", profile = store.Profile });
@@ -147,6 +148,7 @@ public sealed partial class Engine
     {
         foreach (var (id, member) in group.Members)
             (member.Name, member.Addresses) = (MemberName(id, member), id == store.Id ? OwnAddresses : store.Addresses.GetValueOrDefault(id) ?? member.Addresses);
+        Settle(group);
         Save();
         foreach (var id in group.Members.Where(item => item.Key != store.Id && item.Value.State is "pending" or "joined").Select(item => item.Key).Concat(also).Distinct().ToList())
         {
@@ -182,15 +184,31 @@ public sealed partial class Engine
             lock (gate)
             {
                 var receipts = new Dictionary<string, Receipt>(message.Receipts ?? []) { [member] = new Receipt { Status = status } };
-                var group = store.Groups.GetValueOrDefault(message.Group ?? "");
-                var open = receipts.Where(item => item.Value.Status != "delivered" && group is not null && StateOf(group, item.Key) == "joined").Select(item => item.Value.Status).ToList();
-                (message.Receipts, message.Status) = (receipts, open.Count == 0 ? "delivered" : open.Contains("queued") ? "queued" : "failed");
+                (message.Receipts, message.Status) = (receipts, GroupStatus(store.Groups.GetValueOrDefault(message.Group ?? ""), receipts));
                 Save();
             }
             Emit("delivery", new { message });
             return status;
         }));
         return members.Where((_, index) => statuses[index] == "queued").ToList();
+    }
+
+    // A group message waits only on receipts of members who are still joined.
+    private static string GroupStatus(ChatGroup? group, Dictionary<string, Receipt> receipts)
+    {
+        var open = receipts.Where(item => item.Value.Status != "delivered" && group is not null && StateOf(group, item.Key) == "joined").Select(item => item.Value.Status).ToList();
+        return open.Count == 0 ? "delivered" : open.Contains("queued") ? "queued" : "failed";
+    }
+
+    // Callers hold the lock. After the membership changed, own messages no longer wait on people who left or were removed.
+    private void Settle(ChatGroup group)
+    {
+        foreach (var message in (store.Messages.GetValueOrDefault(group.Id) ?? []).Where(message => message.From == store.Id && message.Receipts is not null && message.Status is "queued" or "failed"))
+            if (GroupStatus(group, message.Receipts!) is var status && status != message.Status)
+            {
+                message.Status = status;
+                Emit("delivery", new { message });
+            }
     }
 
     private async Task RetryGroupsAsync(string? peer, string? groupId)

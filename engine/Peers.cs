@@ -13,6 +13,7 @@ public sealed partial class Engine
     private readonly Dictionary<string, Link> links = [];
     private readonly Dictionary<string, Func<Link, JsonElement, Task<object?>>> peerMethods = [];
     private readonly List<Func<string, Task>> connectedHooks = [];
+    private readonly List<Action<string>> closedHooks = [];
     private readonly List<Func<IEnumerable<string>>> wantedPeers = [];
     private readonly List<Func<string, bool>> profileAudience = [];
     private TcpListener? listener;
@@ -126,7 +127,12 @@ public sealed partial class Engine
             link.Close();
             link.Greeted.TrySetResult(false);
             foreach (var answer in link.Asks.Values) answer.TrySetException(new IOException("The connection to this peer closed."));
-            lock (gate) if (links.TryGetValue(link.Id, out var current) && current == link) links.Remove(link.Id);
+            lock (gate)
+                if (links.TryGetValue(link.Id, out var current) && current == link)
+                {
+                    links.Remove(link.Id);
+                    foreach (var hook in closedHooks) hook(link.Id);
+                }
         }
     }
 

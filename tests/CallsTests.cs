@@ -85,6 +85,16 @@ public class CallsTests
     }
 
     [Fact]
+    public async Task ACallEndsWhenTheOtherSideGoes()
+    {
+        await using var alice = await Peer.StartAsync("alice");
+        await using var bob = await Peer.StartAsync("bob");
+        var id = await ConnectAsync(alice, bob);
+        bob.Stop();
+        Assert.Equal("bob ended the call.", S((await CallEvent(alice, id, "ended")).GetProperty("call"), "reason"));
+    }
+
+    [Fact]
     public async Task AnEndedCallRefusesAnswerAndMedia()
     {
         await using var alice = await Peer.StartAsync("alice");

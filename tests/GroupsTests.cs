@@ -104,6 +104,18 @@ public class GroupsTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task RemovingAnOfflineMemberSettlesWhatWaitedForThem()
+    {
+        var id = await Joined();
+        carol.Stop();
+        await alice.Call("send", new { conversationId = id, text = "later" });
+        await Message(alice, id, item => S(item, "text") == "later" && S(item, "status") == "queued" && S(item.GetProperty("receipts").GetProperty(bob.Id), "status") == "delivered");
+        await alice.Call("updateGroup", new { id, name = "Trip", people = new[] { bob.Id } });
+        Assert.Equal("delivered", S((await History(alice, id)).Single(item => S(item, "text") == "later"), "status"));
+        Assert.Equal(0, (await Group(alice, id, _ => true)).GetProperty("queued").GetInt32());
+    }
+
+    [Fact]
     public async Task PicturesReachMembers()
     {
         var id = await Joined();
