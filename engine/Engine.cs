@@ -17,6 +17,7 @@ public sealed partial class Engine
     private readonly List<Func<IEnumerable<(string Activity, object Item)>>> conversationSources = [];
     private readonly string root, name, folder, file, host;
     private readonly int requestedPort;
+    private readonly ECDsa identity = ECDsa.Create();
     private Store store = new();
 
     public static async Task<int> Main(string[] args)
@@ -57,7 +58,9 @@ public sealed partial class Engine
     {
         Directory.CreateDirectory(folder);
         if (File.Exists(file)) store = JsonSerializer.Deserialize<Store>(File.ReadAllText(file), Json) ?? new Store();
-        if (store.Id.Length == 0) store.Id = Hex(16);
+        if (store.Key.Length == 0) store.Key = Convert.ToBase64String(ECDsa.Create(ECCurve.NamedCurves.nistP256).ExportPkcs8PrivateKey());
+        identity.ImportPkcs8PrivateKey(Convert.FromBase64String(store.Key), out _);
+        if (store.Id.Length == 0) store.Id = IdOf(PublicKey);
         RegisterCore();
         RegisterPeers();
         RegisterTransfers();

@@ -27,6 +27,8 @@ public sealed class ForumOp
     public string Kind { get; set; } = "";
     public JsonElement Payload { get; set; }
     public string CreatedAt { get; set; } = "";
+    public string Key { get; set; } = "";
+    public string Signature { get; set; } = "";
 }
 
 public sealed class ForumView
@@ -271,6 +273,7 @@ public sealed partial class Engine
             Payload = JsonSerializer.SerializeToElement(payload, Json), CreatedAt = (now > last ? now : last).ToString("O")
         };
         if (ForumApply(ForumOf(copy), op) is { } error) throw new IOException(error);
+        (op.Key, op.Signature) = (PublicKey, Sign(ForumSigned(op)));
         copy.Ops.Add(op);
         ForumChanged();
         _ = Task.Run(() => ForumPushAsync(copy.Id, [op]));
@@ -283,7 +286,8 @@ public sealed partial class Engine
     {
         var known = copy.Ops.Select(op => op.Id).ToHashSet();
         var ops = message.TryGetProperty("ops", out var list) && list.ValueKind == JsonValueKind.Array ? list.Deserialize<List<ForumOp>>(Json) ?? [] : [];
-        var added = ops.Where(op => op.Id.Length > 0 && known.Add(op.Id)).ToList();
+        // Each operation counts only with its author's signature; a join request is written and signed by the member that took it.
+        var added = ops.Where(op => op.Id.Length > 0 && Signed(op.Kind == "request" ? null : op.Author, op.Key, ForumSigned(op), op.Signature) && known.Add(op.Id)).ToList();
         if (added.Count == 0) return false;
         copy.Ops.AddRange(added);
         foreach (var op in added.Where(op => !store.Addresses.ContainsKey(op.Author))) Learn(op.Author, Strings(op.Payload, "addresses"));
@@ -307,6 +311,8 @@ public sealed partial class Engine
         store.ForumVersion++;
         Save();
     }
+
+    private static object ForumSigned(ForumOp op) => new { op.Id, op.Author, op.Name, op.Kind, op.Payload, op.CreatedAt };
 
     private ForumView ForumOf(ForumCopy copy)
     {

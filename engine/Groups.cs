@@ -92,6 +92,8 @@ public sealed partial class Engine
             if (incoming.Revision > group.Revision) (group.Name, group.Revision) = (incoming.Name, incoming.Revision);
             foreach (var (id, member) in incoming.Members)
             {
+                // Only this user joins for themselves: another copy that lists them as joined still counts as an invitation.
+                if (id == store.Id && member.State == "joined" && StateOf(group, id) != "joined") member.State = "pending";
                 if (!group.Members.TryGetValue(id, out var mine) || member.Stamp > mine.Stamp) group.Members[id] = member;
                 if (id != store.Id && !links.ContainsKey(id)) Learn(id, member.Addresses);
             }

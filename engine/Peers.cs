@@ -1,13 +1,14 @@
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace PeerChat;
 
-// Peers meet over TCP: each side greets with its id, name and addresses, then both exchange JSON lines.
+// Peers meet over TCP: each side greets with its id, name, addresses and key, proves the key by signing the other's nonce, then both exchange JSON lines.
 public sealed partial class Engine
 {
     private readonly Dictionary<string, Link> links = [];
@@ -16,6 +17,7 @@ public sealed partial class Engine
     private readonly List<Action<string>> closedHooks = [];
     private readonly List<Func<IEnumerable<string>>> wantedPeers = [];
     private readonly List<Func<string, bool>> profileAudience = [];
+    private readonly ConcurrentDictionary<string, SemaphoreSlim> flushing = new();
     private TcpListener? listener;
     private string listenError = "";
     private long nextAsk;
@@ -30,6 +32,8 @@ public sealed partial class Engine
         public readonly ConcurrentDictionary<long, TaskCompletionSource<JsonElement>> Asks = new();
         public readonly TaskCompletionSource<bool> Greeted = new(TaskCreationOptions.RunContinuationsAsynchronously);
         public string Id = "";
+        public readonly string Nonce = Hex(16);
+        public JsonElement Hello;
         public StreamReader OpenReader() => new(stream, new UTF8Encoding(false));
 
         public async Task<bool> SendAsync(object message)
@@ -53,6 +57,25 @@ public sealed partial class Engine
     private string OwnAddress => host + ":" + (listener is null ? 0 : ((IPEndPoint)listener.LocalEndpoint).Port);
 
     private List<string> OwnAddresses => listener is null ? [] : [OwnAddress];
+
+    private string PublicKey => Convert.ToBase64String(identity.ExportSubjectPublicKeyInfo());
+
+    // A peer's id is the start of its public key's hash, so only the holder of that key can speak for the id.
+    private static string IdOf(string key) => Convert.ToHexString(SHA256.HashData(Convert.FromBase64String(key)))[..32].ToLowerInvariant();
+
+    private string Sign(object content) => Convert.ToBase64String(identity.SignData(JsonSerializer.SerializeToUtf8Bytes(content, Json), HashAlgorithmName.SHA256));
+
+    // Whether the key signed this content and, when an id is given, belongs to that id.
+    private static bool Signed(string? id, string key, object content, string signature)
+    {
+        try
+        {
+            using var verifier = ECDsa.Create();
+            verifier.ImportSubjectPublicKeyInfo(Convert.FromBase64String(key), out _);
+            return (id is null || IdOf(key) == id) && verifier.VerifyData(JsonSerializer.SerializeToUtf8Bytes(content, Json), Convert.FromBase64String(signature), HashAlgorithmName.SHA256);
+        }
+        catch (Exception) { return false; }
+    }
 
     // A peer message handler runs in order on its link's reader: it must not wait for an answer from that same link.
     private void OnPeer(string type, Func<Link, JsonElement, object?> handler) => peerMethods[type] = (link, message) =>
@@ -92,7 +115,7 @@ public sealed partial class Engine
     {
         try
         {
-            if (!await link.SendAsync(new { type = "hello", id = store.Id, name = DisplayName, addresses = OwnAddresses })) return;
+            if (!await link.SendAsync(new { type = "hello", id = store.Id, name = DisplayName, addresses = OwnAddresses, key = PublicKey, nonce = link.Nonce })) return;
             using var reader = link.OpenReader();
             while (await reader.ReadLineAsync() is { } line)
             {
@@ -100,7 +123,8 @@ public sealed partial class Engine
                 try { message = JsonDocument.Parse(line).RootElement.Clone(); }
                 catch (JsonException) { continue; }
                 var type = S(message, "type");
-                if (type == "hello") { if (!Greet(link, message)) return; continue; }
+                if (type == "hello") { link.Hello = message; if (!await link.SendAsync(new { type = "proof", signature = Sign(new { nonce = S(message, "nonce"), id = S(message, "id") }) })) return; continue; }
+                if (type == "proof") { if (!Greet(link, link.Hello, S(message, "signature"))) return; continue; }
                 if (link.Id.Length == 0) return;
                 if (type == "reply")
                 {
@@ -136,13 +160,14 @@ public sealed partial class Engine
         }
     }
 
-    private bool Greet(Link link, JsonElement hello)
+    private bool Greet(Link link, JsonElement hello, string proof)
     {
         var id = S(hello, "id");
-        if (id.Length == 0 || id == store.Id) return false;
+        if (id.Length == 0 || id == store.Id || !Signed(id, S(hello, "key"), new { nonce = link.Nonce, id = store.Id }, proof)) return false;
         lock (gate)
         {
             link.Id = id;
+            if (links.GetValueOrDefault(id) is { } old && old != link) old.Close();
             links[id] = link;
             Learn(id, Strings(hello, "addresses"));
             if (store.Contacts.TryGetValue(id, out var contact) && S(hello, "name").Length > 0) contact.Name = S(hello, "name");
@@ -256,22 +281,29 @@ public sealed partial class Engine
         _ = FlushOutboxAsync(id);
     }
 
+    // One flush a peer at a time, so that two never send the same envelopes.
     private async Task FlushOutboxAsync(string id)
     {
-        List<Envelope> waiting;
-        lock (gate) waiting = store.Outbox.Where(envelope => envelope.To == id).ToList();
-        if (waiting.Count == 0) return;
-        var link = await LinkAsync(id);
-        if (link is null) return;
-        foreach (var envelope in waiting)
+        var turn = flushing.GetOrAdd(id, _ => new SemaphoreSlim(1, 1));
+        await turn.WaitAsync();
+        try
         {
-            if (!await link.SendAsync(envelope.Message)) return;
-            lock (gate)
+            List<Envelope> waiting;
+            lock (gate) waiting = store.Outbox.Where(envelope => envelope.To == id).ToList();
+            if (waiting.Count == 0) return;
+            var link = await LinkAsync(id);
+            if (link is null) return;
+            foreach (var envelope in waiting)
             {
-                store.Outbox.Remove(envelope);
-                Save();
+                if (!await link.SendAsync(envelope.Message)) return;
+                lock (gate)
+                {
+                    store.Outbox.Remove(envelope);
+                    Save();
+                }
             }
         }
+        finally { turn.Release(); }
     }
 
     // Every two seconds: reach the peers that this one has something for, or keeps in touch with.

@@ -7,6 +7,7 @@ namespace PeerChat;
 public sealed partial class Store
 {
     public string Id { get; set; } = "";
+    public string Key { get; set; } = "";
     public int Port { get; set; }
     public Profile Profile { get; set; } = new();
     public int ProfileVersion { get; set; }
