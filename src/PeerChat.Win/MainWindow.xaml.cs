@@ -214,6 +214,7 @@ public partial class MainWindow
             player.Visibility = Visibility.Visible;
             playingPostVideos.Add(player);
             player.Play();
+            RefreshPostVideoStates();
         }
         async Task PlayPause()
         {
@@ -263,11 +264,15 @@ public partial class MainWindow
             }
         }
         WrapPanel controls = new();
+        foreach (Button button in new[] { play, pausePlay, stop, download, pauseDownload }) ProfilePageContent.Children.Remove(button);
         controls.Children.Add(play); controls.Children.Add(pausePlay); controls.Children.Add(stop); controls.Children.Add(download); controls.Children.Add(pauseDownload);
         stack.Children.Add(player);
         stack.Children.Add(seek);
         stack.Children.Add(controls);
         stack.Children.Add(status);
+        Action update = () => _ = Update();
+        postVideoUpdates.Add(update);
+        player.Unloaded += (_, _) => postVideoUpdates.Remove(update);
         Update();
         return stack;
     }

@@ -218,7 +218,7 @@ public partial class MainWindow : Window
                 ? 100L * L(downloadState,"complete") / L(downloadState,"total")
                 : 0;
             play.IsEnabled = (downloadState.ValueKind != JsonValueKind.Object || pausedState) && playbackError is null;
-            download.IsEnabled = !downloading && (L(file,"complete") <= 0 || L(file,"complete") != L(file,"total"));
+            download.IsEnabled = !downloading && author != OwnId;
             pauseDownload.IsEnabled = downloading;
             pausePlay.Visibility = playingPostVideos.Contains(player) ? Visibility.Visible : Visibility.Collapsed;
             pausePlay.IsEnabled = playingPostVideos.Contains(player);
@@ -242,6 +242,7 @@ public partial class MainWindow : Window
             else download.Content = L(file,"complete") == L(file,"total")
                 ? "Download again"
                 : L(file,"complete") > 0 ? "Resume download" : "Download video";
+            if (!pausedState || playbackError is not null || player.NaturalDuration.HasTimeSpan || L(file,"complete") == L(file,"total"))
             status.Text = playbackError is not null
                 ? "This video format cannot be played in its aspect ratio or codec."
                 : player.NaturalDuration.HasTimeSpan
