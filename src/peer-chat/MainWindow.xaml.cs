@@ -243,13 +243,13 @@ public partial class MainWindow : Window
                 ? "Download again"
                 : L(file,"complete") > 0 ? "Resume download" : "Download video";
             if (!pausedState || playbackError is not null || player.NaturalDuration.HasTimeSpan || L(file,"complete") == L(file,"total"))
-            status.Text = playbackError is not null
-                ? "This video format cannot be played in its aspect ratio or codec."
-                : player.NaturalDuration.HasTimeSpan
-                    ? $"{(int)player.Position.TotalMinutes}:{player.Position.Seconds:00} / {(int)player.NaturalDuration.TimeSpan.TotalMinutes}:{player.NaturalDuration.TimeSpan.Seconds:00}" + (pausedState ? " - paused" : "")
-                    : L(file,"complete") == L(file,"total")
-                        ? (pausedState ? "Playback ready - Resume download also updates the copy saved here." : "Ready to play")
-                        : (downloading ? FileSize(progress * L(file,"total") / 100) + " of " + FileSize(L(file,"total")) : "Download before playing");
+                status.Text = playbackError is not null
+                    ? "This video format cannot be played in its aspect ratio or codec."
+                    : player.NaturalDuration.HasTimeSpan
+                        ? $"{(int)player.Position.TotalMinutes}:{player.Position.Seconds:00} / {(int)player.NaturalDuration.TimeSpan.TotalMinutes}:{player.NaturalDuration.TimeSpan.Seconds:00}" + (pausedState ? " - paused" : "")
+                        : L(file,"complete") == L(file,"total")
+                            ? (pausedState ? "Playback ready - Resume download also updates the copy saved here." : "Ready to play")
+                            : (downloading ? FileSize(progress * L(file,"total") / 100) + " of " + FileSize(L(file,"total")) : "Download before playing");
         }
         postVideoUpdates.Add(update);
         player.Unloaded += (_, _) => postVideoUpdates.Remove(update);
