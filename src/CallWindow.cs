@@ -123,7 +123,7 @@ sealed class CallWindow : Window {
       mode,
       state,
       group = IsGroup,
-      participants = value.TryGetProperty("participants", out var positions) ? (JsonElement?)positions : null,
+      participants = value.TryGetProperty("participants", out var participants) ? (JsonElement?)participants : null,
       direction = value.GetProperty("direction").GetString(),
       reason = value.TryGetProperty("reason", out var reason) ? reason.GetString() : null
     });

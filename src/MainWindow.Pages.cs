@@ -318,8 +318,8 @@ public partial class MainWindow : Window
         var controlsPanel=new StackPanel{VerticalAlignment=System.Windows.VerticalAlignment.Center};layout.Children.Add(controlsPanel);ProfilePageContent.Children.Add(layout);
         PageButton("Choose profile picture",()=>
         {
-            var provider=new Microsoft.Win32.OpenFileDialog{Title="Choose a profile picture",Filter="Pictures|*.png;*.jpg;*.jpeg",CheckFileExists=true};
-            if(provider.ShowDialog(this)==true){draft.Avatar=PrepareAvatar(provider.FileName);preview.Background=PictureBrush(draft.Avatar);initial.Visibility=Visibility.Collapsed;}
+            var picker=new Microsoft.Win32.OpenFileDialog{Title="Choose a profile picture",Filter="Pictures|*.png;*.jpg;*.jpeg",CheckFileExists=true};
+            if(picker.ShowDialog(this)==true){draft.Avatar=PrepareAvatar(picker.FileName);preview.Background=PictureBrush(draft.Avatar);initial.Visibility=Visibility.Collapsed;}
             return Task.CompletedTask;
         },false,controlsPanel);
         PageButton("Remove profile picture",()=>{draft.Avatar=null;preview.Background=PictureBrush(null);initial.Visibility=Visibility.Visible;return Task.CompletedTask;},false,controlsPanel);

@@ -120,12 +120,12 @@ public partial class MainWindow
                     foreach (string path in draft.Photos.ToArray())
                     {
                         progress.Text = $"Posting photo {number + 1} of {total}…";
-                        string opened = await Task.Run(() => PreparePostPicture(path));
+                        string picture = await Task.Run(() => PreparePostPicture(path));
                         await bridge.CallAsync("publishPost", new
                         {
                             text = draft.Text,
                             visibility,
-                            path = opened,
+                            path = picture,
                             albumId = draft.AlbumId
                         });
                         draft.Photos.Remove(path);
@@ -216,7 +216,7 @@ public partial class MainWindow
             player.Play();
             RefreshPostVideoStates();
         }
-        async Task PlayPause()
+        async Task PausePlay()
         {
             player.Pause();
             playingPostVideos.Remove(player);
@@ -232,7 +232,7 @@ public partial class MainWindow
             }
         }
         Button play = PageButton("Play", EnsureSource);
-        Button pausePlay = PageButton("Pause", PlayPause);
+        Button pausePlay = PageButton("Pause", PausePlay);
         Button stop = PageButton("Stop", StopPlayer);
         Button download = PageButton("Download", Download);
         Button pauseDownload = PageButton("Pause download", async () => { await bridge.CallAsync("pauseFileDownload", new { author, file }); await RefreshAsync(); });
@@ -240,21 +240,21 @@ public partial class MainWindow
         async Task Update()
         {
             JsonElement transfer = PostTransfer(author, fileId);
-            string domainState = transfer.ValueKind == JsonValueKind.Object ? S(transfer, "state") : "available";
+            string transferState = transfer.ValueKind == JsonValueKind.Object ? S(transfer, "state") : "available";
             bool own = author == OwnId;
-            bool complete = own || domainState == "complete";
-            bool downloading = domainState == "downloading" || domainState == "verifying";
+            bool complete = own || transferState == "complete";
+            bool downloading = transferState == "downloading" || transferState == "verifying";
             play.Visibility = complete ? Visibility.Visible : Visibility.Collapsed;
             pausePlay.Visibility = stop.Visibility = player.Source == null ? Visibility.Collapsed : Visibility.Visible;
             download.Visibility = !complete && !downloading ? Visibility.Visible : Visibility.Collapsed;
-            download.Content = domainState == "paused" || domainState == "failed" ? "Resume download" : "Download";
+            download.Content = transferState == "paused" || transferState == "failed" ? "Resume download" : "Download";
             pauseDownload.Visibility = downloading ? Visibility.Visible : Visibility.Collapsed;
             status.Text = playbackError ?? (own ? "Your video is ready to play."
-                : domainState == "complete" ? "Downloaded · available offline"
-                : domainState == "downloading" ? $"Downloading {FileSize(L(transfer, "transferred"))} of {FileSize(L(file, "bytes"))}"
-                : domainState == "verifying" ? "Checking download…"
-                : domainState == "failed" ? S(transfer, "error")
-                : domainState == "paused" ? "Download paused. Resume to continue."
+                : transferState == "complete" ? "Downloaded · available offline"
+                : transferState == "downloading" ? $"Downloading {FileSize(L(transfer, "transferred"))} of {FileSize(L(file, "bytes"))}"
+                : transferState == "verifying" ? "Checking download…"
+                : transferState == "failed" ? S(transfer, "error")
+                : transferState == "paused" ? "Download paused. Resume to continue."
                 : "Download this video to play it. The author must be online.");
             if (player.NaturalDuration.HasTimeSpan && !seeking)
             {
