@@ -35,8 +35,7 @@ public partial class MainWindow
         {
             try
             {
-                var result = await FetchPicture(message);
-                string data = S(result, "data");
+                string data = S(await FetchPicture(message), "data");
                 OpenDialog(picture.Name, "A private picture from this conversation.");
                 DialogContent.Children.Add(new Image
                 {

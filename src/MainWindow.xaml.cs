@@ -30,14 +30,12 @@ public partial class MainWindow : Window
         List<string> people;
         try
         {
-            var selectedDetails = id is null ? default : await bridge.CallAsync("groupDetails", new { groupId = id });
-            details = selectedDetails;
-            var selectedPeople = id is null ? [] : details.GetProperty("members").EnumerateArray().Select(item => S(item, "id")).Where(member => member != OwnId).ToHashSet();
+            details = id is null ? default : await bridge.CallAsync("groupDetails", new { groupId = id });
+            var selected = id is null ? [] : details.GetProperty("members").EnumerateArray().Select(item => S(item, "id")).Where(member => member != OwnId).ToHashSet();
             OpenDialog(id is null ? "New group chat" : "Edit group chat", "Up to 16 people, including you. Members see each other’s profiles and connection addresses. New members receive messages sent after they are added; earlier history stays on existing members’ devices.");
             var name = Field("Group name", id is null ? "" : S(details, "name"));
             name.MaxLength = 64;
             DialogContent.Children.Add(Text("Members", 12, Accent));
-            var selected = selectedPeople;
             people = state.GetProperty("contacts").EnumerateArray().Select(item => S(item, "id")).Concat(selected).Distinct().ToList();
             foreach (var person in people)
             {
