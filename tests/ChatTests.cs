@@ -2,7 +2,7 @@ using System.Text.Json;
 
 namespace PeerChat.Tests;
 
-// Issue 3: contacts and direct chat between two peers.
+// Contacts and direct chat between two peers.
 public class ChatTests
 {
     private static JsonElement Conversation(JsonElement state, string id) => Peer.Items(state, "conversations").First(item => item.GetProperty("id").GetString() == id);

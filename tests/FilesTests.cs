@@ -3,7 +3,7 @@ using System.Text.Json;
 
 namespace PeerChat.Tests;
 
-// Issue 4: attachments and pictures in direct chats.
+// Attachments and pictures in direct chats.
 public class FilesTests
 {
     private const string Jpeg = "/9j/4AAQSkZJRgABAQAAAQABAAD/2wBDABALDA4MChAODQ4SERATGCgaGBYWGDEjJR0oOjM9PDkzODdASFxOQERXRTc4UG1RV19iZ2hnPk1xeXBkeFxlZ2P/wAALCAABAAIBAREA/8QAFAABAAAAAAAAAAAAAAAAAAAAAP/EABQQAQAAAAAAAAAAAAAAAAAAAAD/2gAIAQEAAD8AP//Z";

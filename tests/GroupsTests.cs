@@ -2,7 +2,7 @@ using System.Text.Json;
 
 namespace PeerChat.Tests;
 
-// Issue 5: group chats. Alice befriends bob and carol, who are not each other's contacts.
+// Group chats. Alice befriends bob and carol, who are not each other's contacts.
 public class GroupsTests : IAsyncLifetime
 {
     private Peer alice = null!, bob = null!, carol = null!;
